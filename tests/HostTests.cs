@@ -52,7 +52,15 @@ namespace Tests
             info.UseShellExecute = false;
             info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + logDir;
             Process service = Process.Start(info);
-            WaitForLog(logDir, "WCFWindowsService_EventLog listening at  net.tcp://localhost:8002/");
+            try
+            {
+                WaitForLog(logDir, "WCFWindowsService_EventLog listening at  net.tcp://localhost:8002/");
+            }
+            catch
+            {
+                Kill(service);
+                throw;
+            }
             return service;
         }
 
