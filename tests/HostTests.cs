@@ -4,7 +4,9 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
@@ -126,6 +128,21 @@ namespace Tests
             {
                 Kill(service);
             }
+        }
+
+        [Fact]
+        public void WindowsServiceStopsAHostThatFaultedWhileRunning()
+        {
+            Windows_Service.WCFWindowsService service = new Windows_Service.WCFWindowsService();
+            FieldInfo field = service.GetType().GetField("m_serviceHost", BindingFlags.NonPublic | BindingFlags.Instance);
+            ServiceHost host = new ServiceHost(typeof(FirstWcfService.Service));
+            // Faults the host as a broken listener would, then stops the service as SIGTERM does.
+            typeof(CommunicationObject).GetMethod("Fault", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host, null);
+            field.SetValue(service, host);
+            typeof(ServiceBase).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+
+            Assert.Equal(CommunicationState.Closed, host.State);
+            Assert.Null(field.GetValue(service));
         }
 
         [Fact]

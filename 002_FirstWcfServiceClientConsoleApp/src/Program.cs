@@ -28,6 +28,7 @@ namespace FirstWcfServiceClientConsoleApp
 
                 // Use the 'proxy' client to call the operation of the service.
                 Console.WriteLine(iisProxy.Hello());
+                iisProxy.Close();
 
                 Console.WriteLine("=====================");
                 Console.WriteLine();
@@ -42,6 +43,7 @@ namespace FirstWcfServiceClientConsoleApp
 
                 // Use the 'proxy' client to call the operation of the service.
                 Console.WriteLine(wasProxy.Hello());
+                wasProxy.Close();
 
                 Console.WriteLine("=====================");
                 Console.WriteLine();
@@ -56,6 +58,7 @@ namespace FirstWcfServiceClientConsoleApp
 
                 // Use the 'proxy' client to call the operation of the service.
                 Console.WriteLine(windowsServiceProxy.Hello());
+                windowsServiceProxy.Close();
 
                 Console.WriteLine("=====================");
                 Console.WriteLine();
@@ -70,6 +73,7 @@ namespace FirstWcfServiceClientConsoleApp
 
                 // Use the 'proxy' client to call the operation of the service.
                 Console.WriteLine(consoleProxy.Hello());
+                consoleProxy.Close();
 
                 Console.WriteLine("=====================");
                 Console.WriteLine();

@@ -120,7 +120,15 @@ namespace Windows_Service
             // created is closed and logged.
             if (m_serviceHost != null)
             {
-                m_serviceHost.Close();
+                // A host that faulted while running throws on Close, so it is aborted instead.
+                if (m_serviceHost.State == CommunicationState.Faulted)
+                {
+                    m_serviceHost.Abort();
+                }
+                else
+                {
+                    m_serviceHost.Close();
+                }
                 string msg = string.Format("{0} stopped", this.ServiceName);
                 EventLog.WriteEntry(msg, EventLogEntryType.Information);
             }
